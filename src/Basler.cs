@@ -1,0 +1,162 @@
+using System.IO;
+using System.Runtime.InteropServices;
+namespace YvCameras
+{
+    /// <summary>
+    /// Wrapper over the native YvBasler.dll driver. It is also the fallback when CameType matches
+    /// none of the known vendor names.
+    /// </summary>
+    public class Basler : Camera
+    {
+        /// <summary>
+        /// File.Exists resolves this relative name against the current working directory, which can
+        /// differ from the directory DllImport searches.
+        /// </summary>
+        private const string m_dll = "YvBasler.dll";
+        /// <summary>
+        /// Stays false unless Init found the wrapper DLL. CamerasManager.Free calls Basler.Free for
+        /// every vendor, so this flag keeps that call from touching a DLL that was never loaded.
+        /// </summary>
+        private static bool m_exist_dll = false;
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int InitPylon(ON_CAMERAS_CHANGED detected);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FreePylon();
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern uint GetSerial(int idx_cam);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern uint InitCamera(uint serial, int view, int exposure, int gain, int delay, ON_IMAGE on_image, ON_EVENT on_event);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FreeCamera(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int GetCameraWidth(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int GetCameraHeight(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool CameraStart(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void CameraStop(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool ContinuousShot(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool OneShot(uint handle);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool SetExposure(uint handle, int exposure);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool SetGain(uint handle, int gain);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern bool SetDelay(uint handle, int delay);
+
+        [DllImport(m_dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void SetCallback(uint handle, ON_IMAGE on_image);
+        /// <summary>
+        /// These setters run while handle is 0, so they only store the values and make no native
+        /// call.
+        /// </summary>
+        public Basler()
+            : base()
+        {
+            Exposure = 400;
+            Gain = 600;
+        }
+        /// <summary>
+        /// Returns the number of detected cameras, or 0 when the wrapper DLL is absent. The count
+        /// bounds the GetSerial indices.
+        /// </summary>
+        public static int Init(ON_CAMERAS_CHANGED detected)
+        {
+            m_exist_dll = File.Exists(m_dll);
+            if (!m_exist_dll)
+            {
+                return 0;
+            }
+            return InitPylon(detected);
+        }
+        public static void Free()
+        {
+            if (m_exist_dll == true)
+            {
+                FreePylon();
+            }
+        }
+
+        /// <summary>
+        /// A return of 0 means the open failed. Camera.Init reports that as false.
+        /// </summary>
+        public override uint IInit(uint serial, int view, int exposure, int gain, int delay, ON_IMAGE on_image, ON_EVENT on_event)
+        {
+            return InitCamera(serial, view, exposure, gain, delay, on_image, on_event);
+        }
+
+        public override void IFree()
+        {
+            FreeCamera(handle);
+        }
+
+        public override int IGetWidth()
+        {
+            return GetCameraWidth(handle);
+        }
+
+        /// <summary>
+        /// Reads the height, whatever the name says.
+        /// </summary>
+        public override int ISetHeight()
+        {
+            return GetCameraHeight(handle);
+        }
+
+        public override bool IStart()
+        {
+            return CameraStart(handle);
+        }
+
+        public override void IStop()
+        {
+            CameraStop(handle);
+        }
+
+        public override bool IContinuousShot()
+        {
+            return ContinuousShot(handle);
+        }
+
+        public override bool IOneShot()
+        {
+            return OneShot(handle);
+        }
+
+        public override bool ISetExposure(int exposure)
+        {
+            return SetExposure(handle, exposure);
+        }
+
+        public override bool ISetGain(int gain)
+        {
+            return SetGain(handle, gain);
+        }
+        public override bool ISetDelay(int delay)
+        {
+            return SetDelay(handle, delay);
+        }
+
+        public override void ISetCallback(ON_IMAGE on_image)
+        {
+            SetCallback(handle, on_image);
+        }
+    }
+}
