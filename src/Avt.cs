@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.InteropServices;
 namespace YvCameras
@@ -83,7 +84,7 @@ namespace YvCameras
             m_exist_dll = File.Exists(m_dll);
             // avtapi.dll is loaded explicitly before InitPylon is called. The wrapper DLL's own
             // presence alone is not enough to continue here.
-            if (!m_exist_dll || LoadLibrary("avtapi.dll").ToInt32() == 0)
+            if (!m_exist_dll || LoadLibrary("avtapi.dll") == IntPtr.Zero)
             {
                 return 0;
             }

@@ -73,7 +73,7 @@ namespace YvCameras
       // driver is absent, and zero is returned.
       IntPtr module = LoadLibrary("PGRFLYCAPTURE.DLL");
       int count = 0;
-      if (module.ToInt32() != 0)
+      if (module != IntPtr.Zero)
         count = InitPylon(detected);
       return count;
 

@@ -70,7 +70,7 @@ namespace YvCameras
       // The Pylon base runtime must load before InitPylon. If it fails, zero cameras are reported.
       IntPtr module = LoadLibrary("PylonBase_MD_VC100.DLL");
 
-      if (module.ToInt32() != 0)
+      if (module != IntPtr.Zero)
         return InitPylon(detected);
       return 0;
     }
