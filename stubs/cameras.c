@@ -139,6 +139,7 @@ uint32_t InitCamera(uint32_t serial, int view, int exposure, int gain, int delay
     pthread_mutex_lock(&lock);
     Cam *c = &cams[slot];
     c->serial = serial;
+    c->flow = 0;
     c->exposure = exposure;
     c->gain = gain;
     c->delay = delay;
