@@ -93,15 +93,6 @@ static void stop(Cam *c)
     }
 }
 
-static void free_all(void)
-{
-    for (int i = 0; i < MAX_CAMERAS; i++)
-        if (cams[i].serial) {
-            stop(&cams[i]);
-            cams[i].serial = 0;
-        }
-}
-
 /* Driver API of YvBasler, YvAvt, YvDahua, YvHik, YvPointGrey and YvSony. */
 int InitPylon(void (*detected)(void))
 {
@@ -118,8 +109,6 @@ int InitPylon(void (*detected)(void))
     }
     return attached_count;
 }
-
-void FreePylon(void) { free_all(); }
 
 uint32_t GetSerial(int idx_cam) { return idx_cam >= 0 && idx_cam < attached_count ? attached[idx_cam] : 0; }
 
@@ -156,6 +145,12 @@ void FreeCamera(uint32_t handle)
         stop(c);
         c->serial = 0;
     }
+}
+
+void FreePylon(void)
+{
+    for (uint32_t handle = 1; handle <= MAX_CAMERAS; handle++)
+        FreeCamera(handle);
 }
 
 int GetCameraWidth(uint32_t handle) { return cam(handle) ? WIDTH : 0; }
@@ -228,7 +223,7 @@ int Init(int count, void (*detected)(void))
     return attached_count;
 }
 
-void Free(int exit) { free_all(); }
+void Free(int exit) { FreePylon(); }
 
 uint32_t CameraInit(uint32_t serial, int view, int exposure, int gain, int delay, on_image_t on_image, on_event_t on_event)
 {
