@@ -11,8 +11,7 @@ namespace YvCameras
     public class Avt : Camera
     {
         /// <summary>
-        /// File.Exists resolves this relative name against the current working directory, which can
-        /// differ from the directory DllImport searches.
+        /// Looked for beside the application, where DllImport finds it.
         /// </summary>
         private const string m_dll = "YvAvt.dll";
         /// <summary>
@@ -81,7 +80,7 @@ namespace YvCameras
         /// </summary>
         public static int Init(ON_CAMERAS_CHANGED detected)
         {
-            m_exist_dll = File.Exists(m_dll);
+            m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
             // avtapi.dll is loaded explicitly before InitPylon is called. The wrapper DLL's own
             // presence alone is not enough to continue here.
             if (!m_exist_dll || LoadLibrary("avtapi.dll") == IntPtr.Zero)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.InteropServices;
 namespace YvCameras
@@ -9,8 +10,7 @@ namespace YvCameras
     public class Basler : Camera
     {
         /// <summary>
-        /// File.Exists resolves this relative name against the current working directory, which can
-        /// differ from the directory DllImport searches.
+        /// Looked for beside the application, where DllImport finds it.
         /// </summary>
         private const string m_dll = "YvBasler.dll";
         /// <summary>
@@ -79,7 +79,7 @@ namespace YvCameras
         /// </summary>
         public static int Init(ON_CAMERAS_CHANGED detected)
         {
-            m_exist_dll = File.Exists(m_dll);
+            m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
             if (!m_exist_dll)
             {
                 return 0;

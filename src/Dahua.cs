@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.InteropServices;
 namespace YvCameras
@@ -60,7 +61,7 @@ namespace YvCameras
         }
         public static int Init(ON_CAMERAS_CHANGED detected)
         {
-            m_exist_dll = File.Exists(m_dll);
+            m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
             if (!m_exist_dll)
             {
                 return 0;

@@ -63,7 +63,7 @@ namespace YvCameras
     public static int Init(ON_CAMERAS_CHANGED detected)
     {
       //检测是否存在相机运行的dll
-      m_exist_dll = File.Exists(m_dll);
+      m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
       // Without the wrapper dll nothing is loaded and zero cameras are reported, so the DllImports
       // are never touched.
       if (!m_exist_dll)

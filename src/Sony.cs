@@ -62,7 +62,7 @@ namespace YvCameras
     public static int Init(ON_CAMERAS_CHANGED detected)
     {
       //检测是否存在Pylon运行库
-      m_exist_dll = File.Exists(m_dll);
+      m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
       // A missing wrapper dll yields zero cameras without any native call.
       if (!m_exist_dll)
         return 0;

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.IO;
 
@@ -56,7 +57,7 @@ namespace YvCameras
         public static int InitVirtualCamera(int count, ON_CAMERAS_CHANGED detected)
         {
             //检测是否存在虚拟相机运行的dll
-            m_exist_dll = File.Exists(m_dll);
+            m_exist_dll = File.Exists(Path.Combine(AppContext.BaseDirectory, m_dll));
             // Without the dll, zero cameras are reported and no native call is made.
             if (!m_exist_dll)
                 return 0;

@@ -4,6 +4,7 @@
  * (avtapi.dll, PGRFLYCAPTURE.DLL, PylonBase_MD_VC100.DLL) and to Kernel32.dll for LoadLibrary.
  * Each copy is a simulated camera bus: the attached serials come from SIM_CAMERAS (VirtualCamera
  * makes its own), and a software trigger sends an event and a frame computed from the settings. */
+#define _GNU_SOURCE
 #include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -236,10 +237,15 @@ int GetHeight(uint32_t handle) { return GetCameraHeight(handle); }
 int Start(uint32_t handle) { return CameraStart(handle); }
 void Stop(uint32_t handle) { CameraStop(handle); }
 
-/* Kernel32's LoadLibrary: a name without a folder is looked up in the working directory. */
+/* Kernel32's LoadLibrary: a name without a folder is looked up in the application folder, which
+ * is where this copy sits. */
 void *LoadLibrary(const char *name)
 {
     char path[4096];
-    snprintf(path, sizeof path, "%s%s", strchr(name, '/') ? "" : "./", name);
+    Dl_info self;
+    int folder = 0;
+    if (!strchr(name, '/') && dladdr((void *)LoadLibrary, &self) && strrchr(self.dli_fname, '/'))
+        folder = (int)(strrchr(self.dli_fname, '/') - self.dli_fname + 1);
+    snprintf(path, sizeof path, "%.*s%s", folder, folder ? self.dli_fname : "", name);
     return dlopen(path, RTLD_NOW | RTLD_LOCAL);
 }
