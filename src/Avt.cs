@@ -116,10 +116,7 @@ namespace YvCameras
             return GetCameraWidth(handle);
         }
 
-        /// <summary>
-        /// Despite the name, this reads the height. Camera.GetHeight routes through it.
-        /// </summary>
-        public override int ISetHeight()
+        public override int IGetHeight()
         {
             return GetCameraHeight(handle);
         }

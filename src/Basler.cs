@@ -112,10 +112,7 @@ namespace YvCameras
             return GetCameraWidth(handle);
         }
 
-        /// <summary>
-        /// Reads the height, whatever the name says.
-        /// </summary>
-        public override int ISetHeight()
+        public override int IGetHeight()
         {
             return GetCameraHeight(handle);
         }

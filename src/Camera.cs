@@ -36,7 +36,7 @@ namespace YvCameras
         public abstract uint IInit(uint serial, int view, int exposure, int gain, int delay, ON_IMAGE on_image, ON_EVENT on_event);
         public abstract void IFree();
         public abstract int IGetWidth();
-        public abstract int ISetHeight();
+        public abstract int IGetHeight();
         public abstract bool IStart();
         public abstract void IStop();
         public abstract bool IContinuousShot();
@@ -102,7 +102,7 @@ namespace YvCameras
         {
             if (handle != 0)
             {
-                return ISetHeight();
+                return IGetHeight();
             }
             return 0;
         }

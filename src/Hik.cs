@@ -91,7 +91,7 @@ namespace YvCameras
             return GetCameraWidth(handle);
         }
 
-        public override int ISetHeight()
+        public override int IGetHeight()
         {
             return GetCameraHeight(handle);
         }

@@ -100,10 +100,7 @@ namespace YvCameras
       return GetCameraWidth(handle);
     }
 
-    /// <summary>
-    /// Despite the name, this returns the camera height.
-    /// </summary>
-    public override int ISetHeight()
+    public override int IGetHeight()
     {
       return GetCameraHeight(handle);
     }

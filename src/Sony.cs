@@ -96,10 +96,7 @@ namespace YvCameras
       return GetCameraWidth(handle);
     }
 
-    /// <summary>
-    /// Returns the height even though the name says Set.
-    /// </summary>
-    public override int ISetHeight()
+    public override int IGetHeight()
     {
       return GetCameraHeight(handle);
     }

@@ -88,10 +88,7 @@ namespace YvCameras
             return GetWidth(handle);
         }
 
-        /// <summary>
-        /// Returns the height despite the name.
-        /// </summary>
-        public override int ISetHeight()
+        public override int IGetHeight()
         {
             return GetHeight(handle);
         }
