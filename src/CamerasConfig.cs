@@ -31,13 +31,13 @@ namespace YvCameras
         /// </summary>
         public static CamerasConfig Load()
         {
-            CamerasConfig efuses = YvSerializable.Xml<CamerasConfig>.Load(m_name);
-            if (efuses == null)
+            CamerasConfig config = YvSerializable.Xml<CamerasConfig>.Load(m_name);
+            if (config == null)
             {
-                efuses = new CamerasConfig();
-                efuses.Save();
+                config = new CamerasConfig();
+                config.Save();
             }
-            return efuses;
+            return config;
         }
     }
 }
