@@ -72,10 +72,9 @@ namespace YvCameras
       // The driver dll is loaded first so the wrapper can resolve it. A null module means the
       // driver is absent, and zero is returned.
       IntPtr module = LoadLibrary("PGRFLYCAPTURE.DLL");
-      int count = 0;
       if (module != IntPtr.Zero)
-        count = InitPylon(detected);
-      return count;
+        return InitPylon(detected);
+      return 0;
 
     }
     public static void Free()
